@@ -11,19 +11,21 @@ public class BuildTests : IDisposable
 {
     private const string Contents = "Build/Game.app/Contents";
     private readonly string m_StartDir = Environment.CurrentDirectory;
+    private readonly string m_Work = Directory.CreateTempSubdirectory().FullName;
     private readonly TextWriter m_Out = Console.Out;
 
     public BuildTests()
     {
-        var work = Directory.CreateTempSubdirectory().FullName;
-        Directory.CreateSymbolicLink($"{work}/stubs", Path.GetFullPath($"{AppContext.BaseDirectory}/../../../../stubs"));
-        Environment.CurrentDirectory = work;
+        Directory.CreateSymbolicLink($"{m_Work}/stubs", Path.GetFullPath($"{AppContext.BaseDirectory}/../../../../stubs"));
+        Environment.CurrentDirectory = m_Work;
     }
 
     public void Dispose()
     {
         Environment.CurrentDirectory = m_StartDir;
         Console.SetOut(m_Out);
+        // Removes the link to stubs/, not what it points to.
+        Directory.Delete(m_Work, true);
     }
 
     // Writes the sample build data with the change made, builds it and returns what the program printed.
@@ -37,8 +39,6 @@ public class BuildTests : IDisposable
         Program.Main(new[] { "BuildData.json" });
         return printed.ToString();
     }
-
-    private static uint MachOMagic(string path) => BinaryPrimitives.ReadUInt32BigEndian(File.ReadAllBytes(path));
 
     [Fact]
     public void BuildsSignedMonoBundle()
@@ -123,7 +123,7 @@ public class BuildTests : IDisposable
     public void BuildsOneArchitectureWithoutLipoOrSymbols()
     {
         Build(data => { data["PlayerBuildConfig"]["UseIl2Cpp"] = true; data["PlayerBuildConfig"]["Architecture"] = "arm64"; data["Il2CppConfig"]["CreateSymbolFiles"] = false; });
-        Assert.Equal(0xcffaedfe, MachOMagic($"{Contents}/Frameworks/GameAssembly.dylib"));
+        Assert.Equal(0xcffaedfe, BinaryPrimitives.ReadUInt32BigEndian(File.ReadAllBytes($"{Contents}/Frameworks/GameAssembly.dylib")));
         Assert.False(Directory.Exists("Temp/Lipo"));
         Assert.False(Directory.Exists("Build/Game_BackUpThisFolder_ButDontShipItWithYourGame"));
     }
