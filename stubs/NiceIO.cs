@@ -33,7 +33,7 @@ public class NPath
     internal void CreateParentDirectory() => Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path)));
 
     // A path that is not a folder holds no files.
-    public NPath[] Files(bool recurse = false) => DirectoryExists()
+    public NPath[] Files(bool recurse) => DirectoryExists()
         ? Directory.GetFiles(_path, "*", recurse ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly).ToNPaths().ToArray()
         : Array.Empty<NPath>();
 
