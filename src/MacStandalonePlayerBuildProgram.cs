@@ -300,7 +300,7 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
 
             // Copy il2cpp runtime files. These are needed mostly if someone edits the cpp output after the build is completed,
             // or if they want to look up types and contribute.
-            foreach (var il2cppRuntime in new[] { "build", "external", "libil2cpp", "il2cpp_root" })
+            foreach (var il2cppRuntime in new[] { "build", "external", "libil2cpp" })
                 copiedIl2cppSourceFiles.AddRange(
                     (EditorConfig.Il2CppDir + "/" + il2cppRuntime).ToNPath()
                         .Files(copyExtensionsCpp, true)
@@ -313,15 +313,14 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
                     $"{LinkerOutput}"));
 
             string il2CppProjectPath = $"{IDEProjectRootDirectory}/Il2CppOutputProject";
-            foreach (var il2cppRuntime in new[] { "build", "external", "libil2cpp", "il2cpp_root" })
+            foreach (var il2cppRuntime in new[] { "build", "external", "libil2cpp" })
                 results.AddRange(
                     FilesHelper.SetupCopyOfExistingFilesInDirectory(
                         $"{il2CppProjectPath}/IL2CPP/{il2cppRuntime}",
                         $"{EditorConfig.Il2CppDir}/{il2cppRuntime}"));
 
             {
-                // il2cpp_root is copied once more as a single file; the directory copy above only
-                // handles it as a folder.
+                // il2cpp_root is a single file, so the directory copies above leave it out.
                 NPath il2cppRoot = $"{il2CppProjectPath}/IL2CPP/il2cpp_root";
                 results.Add(CopyTool.Instance().Setup(il2cppRoot,
                     $"{EditorConfig.Il2CppDir}/{il2cppRoot.FileName}"));

@@ -58,7 +58,7 @@ namespace Bee.Core
             {
                 if (!from.DirectoryExists())
                     from.Copy(to);
-                foreach (var file in from.Files(true))
+                else foreach (var file in from.Files(true))
                     file.Copy($"{to}/{file.RelativeTo(from)}");
             });
             return to;

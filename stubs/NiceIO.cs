@@ -32,10 +32,8 @@ public class NPath
     public string ReadAllText() => File.ReadAllText(_path);
     internal void CreateParentDirectory() => Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path)));
 
-    // A path that is not a folder holds no files.
-    public NPath[] Files(bool recurse) => DirectoryExists()
-        ? Directory.GetFiles(_path, "*", recurse ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly).ToNPaths().ToArray()
-        : Array.Empty<NPath>();
+    public NPath[] Files(bool recurse) =>
+        Directory.GetFiles(_path, "*", recurse ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly).ToNPaths().ToArray();
 
     public NPath[] Files(string[] extensions, bool recurse) => Files(recurse).Where(f => extensions.Contains(f.Extension)).ToArray();
 
@@ -49,7 +47,7 @@ public class NPath
             dest.CreateParentDirectory();
             File.Copy(_path, dest._path, true);
         }
-        foreach (var file in Files(true).Where(filter ?? (_ => true)))
+        else foreach (var file in Files(true).Where(filter ?? (_ => true)))
             file.Copy($"{dest}/{file.RelativeTo(this)}");
         return dest;
     }

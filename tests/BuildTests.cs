@@ -61,7 +61,7 @@ public class BuildTests : IDisposable
     public void InstallIntoBuildsFolderAndNoIconLeaveThoseFilesOut()
     {
         Directory.CreateDirectory("Staged");
-        foreach (var file in new[] { "DefaultPreferences.plist", "Data/globalgamemanagers" })
+        foreach (var file in new[] { "DefaultPreferences.plist", "Data/globalgamemanagers", "Data/Managed/Assembly-CSharp.dll" })
             new NiceIO.NPath($"stubs/StagingArea/{file}").Copy($"Staged/{file}");
         Build(data => { data["PlayerBuildConfig"]["InstallIntoBuildsFolder"] = true; data["PlayerBuildConfig"]["StagingArea"] = "Staged"; });
         Assert.True(File.Exists($"{Contents}/Resources/Data/globalgamemanagers"));
