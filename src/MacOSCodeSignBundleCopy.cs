@@ -29,8 +29,7 @@ public class MacOSCodeSignBundleCopy : EmbeddedCSharpCommandLineAction
         }
         
         var signer = new BundleSigner(dstBundle.ToString());
-        BundleSignTarget target;
-        var error = signer.Sign(flags, out target);
+        var error = signer.Sign(flags, out _);
         // Warnings are tolerated; any other failure makes the step fail.
         if (error != SigningError.Ok && error.Type != SigningErrorType.Warning)
         {

@@ -19,9 +19,8 @@ public class MacOSCodeSignBundleInPlace : EmbeddedCSharpCommandLineAction
         
         //sign
         var signer = new BundleSigner(bundle.ToString());
-        BundleSignTarget target;
         // Always forces a re-sign, because the bundle is modified in place.
-        var error = signer.Sign(SignFlags.Force | SignFlags.Resources | SignFlags.Normal, out target);
+        var error = signer.Sign(SignFlags.Force | SignFlags.Resources | SignFlags.Normal, out _);
         if (error != SigningError.Ok)
         {
             Console.Error.WriteLine(error.Message);

@@ -20,7 +20,7 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
 {
     public MacStandalonePlayerBuildProgram(string[] args) : base(args)
     {
-        ((Backend)m_Context.Backend).AddExtensionToBeScannedByHashInsteadOfTimeStamp(new[] { ".plist" });
+        m_Context.Backend.AddExtensionToBeScannedByHashInsteadOfTimeStamp(new[] { ".plist" });
     }
 
     /// <summary>
