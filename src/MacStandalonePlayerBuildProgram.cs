@@ -333,23 +333,16 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
                     $"{Il2CppOutput}/data"));
         }
         NPath pbxprojPath = $"{PlayerSourceDir}/MacPlayer.xcodeproj/project.pbxproj";
-        var appName = PlayerBuildConfig.ProductName;
-        var bundleId = PlayerBuildConfig.ApplicationIdentifier;
-        var arch = PlayerBuildConfig.Architecture;
         var plugins = m_Context.InputData.Get<PlayerBuildProgramLibrary.Data.PluginsData>().Plugins;
-        var il2cpp_isEnabled = PlayerBuildConfig.UseIl2Cpp;
         // Without IL2CPP the project gets no C++ sources and includePaths stays null.
-        IEnumerable<NPath> cppOutputs = PlayerBuildConfig.UseIl2Cpp
-            ? copiedIl2cppSourceFiles.AsEnumerable()
-            : Array.Empty<NPath>();
         var pbxProject = MacStandalonePlayerXcodeProject.PBXProjectFrom(
             pbxprojPath: pbxprojPath,
-            appName: appName,
-            bundleId: bundleId,
-            arch: arch,
+            appName: PlayerBuildConfig.ProductName,
+            bundleId: PlayerBuildConfig.ApplicationIdentifier,
+            arch: PlayerBuildConfig.Architecture,
             plugins: plugins,
-            il2cppIsEnabled: il2cpp_isEnabled,
-            cppOutputs: cppOutputs,
+            il2cppIsEnabled: PlayerBuildConfig.UseIl2Cpp,
+            cppOutputs: copiedIl2cppSourceFiles,
             additionalIncludes: includePaths?.ToArray());
 
         NPath pbxprojOutputPath = $"{XcodeProjectPath}/project.pbxproj";
