@@ -77,14 +77,14 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
     {
         // Materialised with ToArray so every other output is registered before signing, which
         // collects all registered outputs under DestinationPath.
-        var p = base.SetupPlayerBuild()
+        var outputs = base.SetupPlayerBuild()
             .Concat(SetupDefaultPreferences())
             .Concat(SetupIcon())
             .Concat(SetupInfoPlist())
             .Concat(SetupVariation())
             .Concat(SetupXcodeProject())
         .ToArray();
-        return p.Concat(SetupSignedBundle());
+        return outputs.Concat(SetupSignedBundle());
     }
 
     IEnumerable<NPath> SetupSignedBundle()
@@ -96,11 +96,11 @@ public class MacStandalonePlayerBuildProgram : PlayerBuildProgramBase
         string variationPath = m_Context.InputData.Get<MacPlayerBuildConfig>().VariationFolder;
         // Every output already registered inside the bundle becomes an input, so any changed file
         // forces a re-sign.
-        var variationFiles = m_Context.Backend.AllOutputFiles.Where(p => p.IsChildOf(DestinationPath));
+        var bundleFiles = m_Context.Backend.AllOutputFiles.Where(p => p.IsChildOf(DestinationPath));
         return new MacOSCodeSignBundleInPlace().Setup(
             DestinationPath,
             variationPath + "/MacOS/UnityPlayer",
-            variationFiles.ToArray(),
+            bundleFiles.ToArray(),
             PlayerBuildConfig.ProductName);
     }
 
